@@ -1,0 +1,8 @@
+namespace Zalnenor
+{
+    internal enum AdbAppLocation
+    {
+        InternalMemory,
+        ExternalMemory
+    }
+}

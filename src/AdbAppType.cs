@@ -1,0 +1,10 @@
+namespace Zalnenor
+{
+    internal enum AdbAppType
+    {
+        Unknown,
+        System,
+        Privileged,
+        ThirdParty
+    }
+}

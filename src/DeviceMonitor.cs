@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Zalnenor
+{
+    public class DeviceMonitor : IDeviceMonitor, IDisposable
+    {
+        private readonly ManualResetEvent manualResetEvent;
+        private readonly CancellationTokenSource cancellationTokenSource;
+        private Task deviceMonitorTask;
+
+        private List<AdbDevice> devices;
+
+        private IReadOnlyCollection<AdbDevice> readOnlyDevices;
+
+        internal DeviceMonitor(AdbSocket socket)
+        {
+            this.manualResetEvent = new ManualResetEvent(false);
+            this.cancellationTokenSource = new CancellationTokenSource();
+
+            this.Socket = socket;
+        }
+
+        public event EventHandler<AdbDevice> DeviceChanged;
+
+        public event EventHandler<AdbDevice> DeviceConnected;
+
+        public event EventHandler<AdbDevice> DeviceDisconnected;
+
+        public IReadOnlyCollection<AdbDevice> Devices
+        {
+            get
+            {
+                return this.readOnlyDevices;
+            }
+        }
+
+        protected virtual void OnDeviceDisconnected(AdbDevice device)
+        {
+            Tracer.Trace($"DeviceMonitor.OnDeviceDisconnected enter: {this.DeviceDisconnected?.GetInvocationList().Length ?? 0} invocations");
+
+            this.DeviceDisconnected?.Invoke(this, device);
+
+            Tracer.Trace($"DeviceMonitor.OnDeviceDisconnected return");
+        }
+
+        protected virtual void OnDeviceConnected(AdbDevice device)
+        {
+            Tracer.Trace($"DeviceMonitor.OnDeviceConnected enter: {this.DeviceConnected?.GetInvocationList().Length ?? 0} invocations");
+
+            this.DeviceConnected?.Invoke(this, device);
+
+            Tracer.Trace($"DeviceMonitor.OnDeviceConnected return");
+        }
+
+        protected virtual void OnDeviceChanged(AdbDevice device)
+        {
+            Tracer.Trace($"DeviceMonitor.OnDeviceChanged enter: {this.DeviceChanged?.GetInvocationList().Length ?? 0} invocations");
+
+            this.DeviceChanged?.Invoke(this, device);
+
+            Tracer.Trace($"DeviceMonitor.OnDeviceChanged return");
+        }
+
+        internal AdbSocket Socket { get; private set; }
+
+        internal bool IsRunning { get; private set; }
+
+        public void Start()
+        {
+            if (this.IsRunning) return;
+
+            this.deviceMonitorTask = this.StartDeviceMonitor(cancellationTokenSource.Token);
+
+            manualResetEvent.WaitOne();
+        }
+
+        public void Dispose()
+        {
+            this.cancellationTokenSource.Cancel();
+        }
+
+        private async Task StartDeviceMonitor(CancellationToken cancellationToken)
+        {
+            try
+            {
+                while (!cancellationToken.IsCancellationRequested)
+                {
+                    if (!this.IsRunning)
+                    {
+                        if (!this.Socket.IsOpen)
+                        {
+                            this.Socket.Open();
+                        }
+
+                        this.Socket.ChangeTimeout(-1);
+                        this.Socket.SendCommand("host:track-devices");
+                        this.Socket.ReadStatus();
+
+                        this.IsRunning = true;
+                        manualResetEvent.Set();
+                    }
+
+                    // read from the socket
+                    if (this.IsRunning)
+                    {
+                        String value = this.Socket.Read();
+                        this.ParseDevices(value);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                manualResetEvent.Set();
+
+                if (this.IsRunning)
+                {
+                    // read/write errors means we lost connection to the device
+                    this.devices.Clear();
+                    Listener.UpdateDevices(this.devices);
+                }
+
+            }
+            finally
+            {
+                this.Socket.Close();
+                this.IsRunning = false;
+            }
+        }
+
+        private void CheckSocket()
+        {
+            this.Socket.Read();
+        }
+
+        private void ParseDevices(string result)
+        {
+            String[] data = result.Split(new char[] { '\n' });
+            int count = data.Length;
+            if (count == 0) return;
+
+            // get the number of devices. data[] contains a line with device ids per line, followed by an empty line.
+            this.devices = new List<AdbDevice>(count);
+
+            // now analyze the content of the list, and add the device to the list
+            for (int i = 0; i < count; i++)
+            {
+                String[] param = data[i].Split(new char[] { '\t' });
+
+                if (param.Length != 2)
+                {
+                    continue;
+                }
+
+                // get the serial number and status
+                String serialNumber = param[0];
+                String state = param[1];
+
+                // add the device to the list
+                AdbDevice device = AdbDevice.CreateFromHexState(serialNumber, state);
+
+                this.devices.Add(device);
+            }
+
+            Listener.UpdateDevices(this.devices);
+
+            this.readOnlyDevices = this.devices.ToList();
+        }
+    }
+}
