@@ -73,7 +73,7 @@ namespace Zalnenor
         {
             if (this.IsRunning) return;
 
-            this.deviceMonitorTask = this.StartDeviceMonitor(cancellationTokenSource.Token);
+            this.deviceMonitorTask = Task.Run(() => this.StartDeviceMonitor(cancellationTokenSource.Token));
 
             manualResetEvent.WaitOne();
         }
