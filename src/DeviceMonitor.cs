@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Zalnenor
 {
-    public class DeviceMonitor : IDeviceMonitor, IDisposable
+    public class DeviceMonitor : IDeviceMonitor, IAdbDeviceChangeListener, IDisposable
     {
         private readonly ManualResetEvent manualResetEvent;
         private readonly CancellationTokenSource cancellationTokenSource;
@@ -22,6 +22,8 @@ namespace Zalnenor
             this.cancellationTokenSource = new CancellationTokenSource();
 
             this.Socket = socket;
+
+            Listener.AddDeviceChangeListener(this);
         }
 
         public event EventHandler<AdbDevice> DeviceChanged;
@@ -80,7 +82,33 @@ namespace Zalnenor
 
         public void Dispose()
         {
+            Listener.RemoveDeviceChangeListener(this);
             this.cancellationTokenSource.Cancel();
+
+            // the loop waits in Read(): closing the socket ends it
+            this.Socket.Close();
+        }
+
+        void IAdbDeviceChangeListener.DeviceConnected(AdbDevice device)
+        {
+            // Listener tells a device whose state changed as added, with its new state, while readOnlyDevices still holds the previous list
+            if ((this.readOnlyDevices != null) && this.readOnlyDevices.Any(i => i.SerialNumber == device.SerialNumber))
+            {
+                this.OnDeviceChanged(device);
+            }
+            else
+            {
+                this.OnDeviceConnected(device);
+            }
+        }
+
+        void IAdbDeviceChangeListener.DeviceDisconnected(AdbDevice device)
+        {
+            // and as removed, with its old state, while devices already holds the new list
+            if (!this.devices.Any(i => i.SerialNumber == device.SerialNumber))
+            {
+                this.OnDeviceDisconnected(device);
+            }
         }
 
         private async Task StartDeviceMonitor(CancellationToken cancellationToken)

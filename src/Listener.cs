@@ -62,7 +62,7 @@ namespace Zalnenor
             {
                 Tracer.Trace($"Listener.DeviceDisconnected: '{device}'");
 
-                UpdateDeviceState(device);
+                devices.Remove(device);
 
                 foreach (var listener in deviceChangeListeners)
                 {

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -30,6 +33,118 @@ namespace Zalnenor.Tests
                 monitor.Start();
 
                 Assert.False(monitor.IsRunning);
+            }
+        }
+
+        [Fact]
+        public void TellsConnectsChangesAndDisconnectsUntilTheServerGoesAway()
+        {
+            BlockingCollection<string> heard = new BlockingCollection<string>();
+            using (FakeAdbServer server = new FakeAdbServer("OKAY"))
+            using (DeviceMonitor monitor = StartMonitor(server, heard))
+            {
+                server.Send("A\toffline", "B\tdevice");
+                Expect(heard, "Connected: A Offline", "Connected: B Online");
+
+                server.Send("A\tdevice", "B\tdevice");
+                Expect(heard, "Changed: A Online");
+
+                server.Send("A\tdevice");
+                Expect(heard, "Disconnected: B Online");
+
+                server.Send("A\tdevice", "B\tdevice");
+                Expect(heard, "Connected: B Online");
+
+                server.Dispose();
+                Expect(heard, "Disconnected: A Online", "Disconnected: B Online");
+
+                Assert.True(SpinWait.SpinUntil(() => !monitor.IsRunning, 5000));
+                Assert.Empty(heard);
+                Assert.Equal(new[] { "A Online", "B Online" }, monitor.Devices.Select(device => device.ToString()));
+            }
+        }
+
+        [Fact]
+        public void ListenersHearDespiteAThrowingOneUntilRemovedOrDisposed()
+        {
+            BlockingCollection<string> heard = new BlockingCollection<string>();
+            RecordingListener throwing = new RecordingListener(true);
+            RecordingListener second = new RecordingListener(false);
+            using (FakeAdbServer server = new FakeAdbServer("OKAY"))
+            using (DeviceMonitor monitor = StartMonitor(server, heard))
+            {
+                Listener.AddDeviceChangeListener(throwing);
+                Listener.AddDeviceChangeListener(second);
+
+                server.Send("C\tdevice");
+                Expect(heard, "Connected: C Online");
+
+                Listener.RemoveDeviceChangeListener(second);
+                server.Send();
+                Expect(heard, "Disconnected: C Online");
+
+                server.Send("D\tdevice");
+                Expect(heard, "Connected: D Online");
+
+                // off the Listener, the monitor stops and hears nothing of what Dispose tells the others
+                monitor.Dispose();
+                Assert.True(SpinWait.SpinUntil(() => !monitor.IsRunning, 5000));
+                Listener.RemoveDeviceChangeListener(throwing);
+
+                Assert.Empty(heard);
+                Assert.Equal("+C Online", second.Heard.Single());
+                Assert.Equal(new[] { "+C Online", "-C Online", "+D Online", "-D Online" }, throwing.Heard);
+            }
+        }
+
+        private static DeviceMonitor StartMonitor(FakeAdbServer server, BlockingCollection<string> heard)
+        {
+            DeviceMonitor monitor = new DeviceMonitor(new AdbSocket("127.0.0.1", server.Port));
+            monitor.DeviceConnected += (sender, device) => heard.Add($"Connected: {device}");
+            monitor.DeviceChanged += (sender, device) => heard.Add($"Changed: {device}");
+            monitor.DeviceDisconnected += (sender, device) => heard.Add($"Disconnected: {device}");
+            monitor.Start();
+            Assert.True(monitor.IsRunning);
+            return monitor;
+        }
+
+        private static void Expect(BlockingCollection<string> heard, params string[] lines)
+        {
+            foreach (string line in lines)
+            {
+                Assert.True(heard.TryTake(out string next, 5000), $"not heard: {line}");
+                Assert.Equal(line, next);
+            }
+        }
+
+        private sealed class RecordingListener : IAdbDeviceChangeListener
+        {
+            private readonly bool throws;
+
+            internal RecordingListener(bool throws)
+            {
+                this.throws = throws;
+            }
+
+            internal ConcurrentQueue<string> Heard { get; } = new ConcurrentQueue<string>();
+
+            public void DeviceConnected(AdbDevice device)
+            {
+                this.Record($"+{device}");
+            }
+
+            public void DeviceDisconnected(AdbDevice device)
+            {
+                this.Record($"-{device}");
+            }
+
+            private void Record(string line)
+            {
+                this.Heard.Enqueue(line);
+                if (this.throws)
+                {
+                    throw new InvalidOperationException(line);
+                }
             }
         }
 
