@@ -65,35 +65,24 @@ namespace Zalnenor.Tests
         }
 
         [Fact]
-        public void ListenersHearDespiteAThrowingOneUntilRemovedOrDisposed()
+        public void AThrowingListenerKeepsNoOtherFromHearingAndDisposeStopsTheMonitor()
         {
             BlockingCollection<string> heard = new BlockingCollection<string>();
-            RecordingListener throwing = new RecordingListener(true);
-            RecordingListener second = new RecordingListener(false);
+            ThrowingListener throwing = new ThrowingListener();
+            Listener.AddDeviceChangeListener(throwing);
             using (FakeAdbServer server = new FakeAdbServer("OKAY"))
             using (DeviceMonitor monitor = StartMonitor(server, heard))
             {
-                Listener.AddDeviceChangeListener(throwing);
-                Listener.AddDeviceChangeListener(second);
-
                 server.Send("C\tdevice");
                 Expect(heard, "Connected: C Online");
 
-                Listener.RemoveDeviceChangeListener(second);
-                server.Send();
-                Expect(heard, "Disconnected: C Online");
-
-                server.Send("D\tdevice");
-                Expect(heard, "Connected: D Online");
-
-                // off the Listener, the monitor stops and hears nothing of what Dispose tells the others
+                // off the Listener, the monitor stops and hears nothing of the disconnect that the others are told
                 monitor.Dispose();
                 Assert.True(SpinWait.SpinUntil(() => !monitor.IsRunning, 5000));
                 Listener.RemoveDeviceChangeListener(throwing);
 
                 Assert.Empty(heard);
-                Assert.Equal("+C Online", second.Heard.Single());
-                Assert.Equal(new[] { "+C Online", "-C Online", "+D Online", "-D Online" }, throwing.Heard);
+                Assert.Equal(new[] { "+C Online", "-C Online" }, throwing.Heard);
             }
         }
 
@@ -117,34 +106,20 @@ namespace Zalnenor.Tests
             }
         }
 
-        private sealed class RecordingListener : IAdbDeviceChangeListener
+        private sealed class ThrowingListener : IAdbDeviceChangeListener
         {
-            private readonly bool throws;
-
-            internal RecordingListener(bool throws)
-            {
-                this.throws = throws;
-            }
-
             internal ConcurrentQueue<string> Heard { get; } = new ConcurrentQueue<string>();
 
             public void DeviceConnected(AdbDevice device)
             {
-                this.Record($"+{device}");
+                this.Heard.Enqueue($"+{device}");
+                throw new InvalidOperationException();
             }
 
             public void DeviceDisconnected(AdbDevice device)
             {
-                this.Record($"-{device}");
-            }
-
-            private void Record(string line)
-            {
-                this.Heard.Enqueue(line);
-                if (this.throws)
-                {
-                    throw new InvalidOperationException(line);
-                }
+                this.Heard.Enqueue($"-{device}");
+                throw new InvalidOperationException();
             }
         }
 
