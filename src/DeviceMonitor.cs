@@ -12,7 +12,7 @@ namespace Zalnenor
         private readonly CancellationTokenSource cancellationTokenSource;
         private Task deviceMonitorTask;
 
-        private List<AdbDevice> devices;
+        private List<AdbDevice> devices = new List<AdbDevice>();
 
         private IReadOnlyCollection<AdbDevice> readOnlyDevices;
 
