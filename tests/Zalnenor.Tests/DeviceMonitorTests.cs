@@ -92,7 +92,9 @@ namespace Zalnenor.Tests
             monitor.DeviceConnected += (sender, device) => heard.Add($"Connected: {device}");
             monitor.DeviceChanged += (sender, device) => heard.Add($"Changed: {device}");
             monitor.DeviceDisconnected += (sender, device) => heard.Add($"Disconnected: {device}");
-            monitor.Start();
+
+            // Start returns once the server has answered, while the monitor reads on
+            Assert.True(Task.Run(monitor.Start).Wait(5000), "Start did not return");
             Assert.True(monitor.IsRunning);
             return monitor;
         }
