@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace Zalnenor
 {
@@ -40,8 +41,8 @@ namespace Zalnenor
 
         internal void ChangeTimeout(int timeout)
         {
-            // the socket takes 0, not -1, for no timeout
-            this.client.ReceiveTimeout = (timeout == -1) ? 0 : timeout;
+            // the socket takes 0, not Timeout.Infinite, for no timeout
+            this.client.ReceiveTimeout = (timeout == Timeout.Infinite) ? 0 : timeout;
         }
 
         internal void SendCommand(string command)

@@ -124,7 +124,7 @@ namespace Zalnenor
                             this.Socket.Open();
                         }
 
-                        this.Socket.ChangeTimeout(-1);
+                        this.Socket.ChangeTimeout(Timeout.Infinite);
                         this.Socket.SendCommand("host:track-devices");
                         this.Socket.ReadStatus();
 
