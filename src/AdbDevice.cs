@@ -12,7 +12,7 @@ namespace Zalnenor
 
         internal DeviceState State { get; private set; }
 
-        internal static AdbDevice CreateFromHexState(string serialNumber, string state)
+        internal static AdbDevice CreateFromState(string serialNumber, string state)
         {
             return new AdbDevice(serialNumber, GetDeviceState(state));
         }

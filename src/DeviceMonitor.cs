@@ -188,7 +188,7 @@ namespace Zalnenor
                 String state = param[1];
 
                 // add the device to the list
-                AdbDevice device = AdbDevice.CreateFromHexState(serialNumber, state);
+                AdbDevice device = AdbDevice.CreateFromState(serialNumber, state);
 
                 this.devices.Add(device);
             }
