@@ -142,8 +142,7 @@ namespace Zalnenor
 
                 foreach (var device in x)
                 {
-                    var xy = FindDevice(y, device);
-                    if (xy == null)
+                    if (FindDevice(y, device) == null)
                     {
                         if (removed == null)
                         {
@@ -155,8 +154,7 @@ namespace Zalnenor
 
                 foreach (var device in y)
                 {
-                    var yx = FindDevice(x, device);
-                    if (yx == null)
+                    if (FindDevice(x, device) == null)
                     {
                         if (added == null)
                         {
