@@ -135,8 +135,7 @@ namespace Zalnenor
                     // read from the socket
                     if (this.IsRunning)
                     {
-                        String value = this.Socket.Read();
-                        this.ParseDevices(value);
+                        this.ParseDevices(this.Socket.Read());
                     }
                 }
             }
